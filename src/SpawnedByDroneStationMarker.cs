@@ -1,0 +1,10 @@
+using UnityEngine;
+using RoR2;
+
+namespace RoR2BaseDefense
+{
+    // Marker component identifying an entity spawned by a drone station
+    public class SpawnedByDroneStationMarker : MonoBehaviour
+    {
+    }
+}
