@@ -1,16 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.AddressableAssets;
-using RoR2;
-using RoR2.Networking;
-using KinematicCharacterController;
-using R2API;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
-using MonoMod.RuntimeDetour;
-using TMPro;
 
 namespace RoR2BaseDefense
 {

@@ -6,7 +6,6 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.AddressableAssets;
-using KinematicCharacterController;
 
 namespace RoR2BaseDefense
 {
@@ -520,7 +519,7 @@ namespace RoR2BaseDefense
                     structure.Body = body;
                     structure.UpgradeLevel = 1;
 
-                    VanillaVisualBuilder.StripTurretMechanicsAndHideMesh(body.gameObject, isCore: true);
+                    VanillaVisualBuilder.StripTurretMechanicsAndHideMesh(body.gameObject, disableVanillaGun: true);
                     VanillaVisualBuilder.ApplyEnergyCoreVisuals(body.gameObject);
 
                     NetworkIdentity id = body.GetComponent<NetworkIdentity>();

@@ -3,13 +3,8 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using RoR2;
-using RoR2.UI;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.Events;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
 using R2API.Utils;
 
 namespace RoR2BaseDefense

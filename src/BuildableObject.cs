@@ -1,11 +1,5 @@
 using System.Collections.Generic;
-using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
-using R2API;
-using R2API.Utils;
 
 namespace RoR2BaseDefense
 {

@@ -1,6 +1,4 @@
-using BepInEx.Configuration;
 using EntityStates;
-using KinematicCharacterController;
 using R2API.Networking.Interfaces;
 using RoR2;
 using RoR2.Orbs;

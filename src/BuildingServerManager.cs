@@ -4,11 +4,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.AddressableAssets;
 using RoR2;
-using RoR2.Networking;
-using MonoMod.RuntimeDetour;
 using System.Linq;
-using TMPro;
-using R2API;
 using R2API.Networking;
 using R2API.Networking.Interfaces;
 

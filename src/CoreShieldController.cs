@@ -1,9 +1,4 @@
-using R2API;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
-using R2API.Utils;
 using RoR2;
-using RoR2.UI;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 namespace RoR2BaseDefense

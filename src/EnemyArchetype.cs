@@ -1,11 +1,3 @@
-using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.AddressableAssets;
-using RoR2;
-using RoR2.Networking;
-using R2API;
-using MonoMod.RuntimeDetour;
-using TMPro;
 
 namespace RoR2BaseDefense
 {

@@ -2,7 +2,6 @@ using System;
 using BepInEx.Configuration;
 using R2API.Networking;
 using R2API.Networking.Interfaces;
-using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -1,4 +1,3 @@
-using RoR2;
 using RoR2BaseDefense;
 using R2API.Networking.Interfaces;
 using UnityEngine.Networking;

@@ -1,8 +1,4 @@
-using IL.EntityStates;
 using R2API.Networking;
-using RoR2;
-using UnityEngine;
-using UnityEngine.Networking;
 
 namespace RoR2BaseDefense
 {

@@ -581,7 +581,7 @@ namespace RoR2BaseDefense
 
         private void DrawTopCoreAndWaveHud()
         {
-            bool hasMut = ClientHudState.ActiveMutator != BaseDefenseManager.WaveMutator.None;
+            bool hasMut = ClientHudState.ActiveMutator != WaveMutatorType.None;
             bool waitingStart = ClientHudState.WaitingForManualStart && !ClientHudState.IsWaveActive;
             // Every tenth wave is a boss wave; wave 0 is excluded while active.
             bool isBossWave = ClientHudState.IsWaveActive && ClientHudState.CurrentWave > 0 && (ClientHudState.CurrentWave % 10 == 0);

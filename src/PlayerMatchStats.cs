@@ -1,13 +1,3 @@
-using R2API;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
-using R2API.Utils;
-using RoR2;
-using RoR2.UI;
-using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.AddressableAssets;
-using RoR2.ContentManagement;
 
 namespace RoR2BaseDefense
 {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using RoR2;
 
 namespace RoR2BaseDefense
 {

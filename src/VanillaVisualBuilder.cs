@@ -156,7 +156,7 @@ namespace RoR2BaseDefense
             visualRoot.transform.localPosition = Vector3.zero;
             visualRoot.transform.localRotation = Quaternion.identity;
 
-            if (def.Category == BuildCategory.Barricades)
+            if (def.Category == BuildCategory.BlocksAndTraps)
             {
                 BuildBlockOrTrapGeometry(bodyObj, visualRoot.transform, def, false);
             }
