@@ -118,7 +118,10 @@ namespace StandIn
             var sd = new GameObject("SceneDirector").AddComponent<SceneDirector>();
             sd.teleporterSpawnCard = new SpawnCard();
             sd.interactableCredit = 400;
-            new GameObject("Director").AddComponent<CombatDirector>().monsterCredit = 100f;
+            var directorObj = new GameObject("Director");
+            directorObj.SetActive(false);
+            directorObj.AddComponent<CombatDirector>().monsterCredit = 100f;
+            directorObj.SetActive(true);
             new GameObject("HUD").AddComponent<RoR2.UI.AllyCardManager>();
             new GameObject("Stage").AddComponent<Stage>();
             int i = 0;

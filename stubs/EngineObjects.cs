@@ -14,7 +14,6 @@ namespace UnityEngine
     {
         public virtual string name { get; set; }
         internal bool isDestroyed;
-        internal bool destroyQueued;
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.isDestroyed;
         public static bool operator ==(Object a, Object b)
