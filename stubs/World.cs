@@ -90,6 +90,13 @@ namespace StandIn
             coroutines.RemoveAll(c => c.done);
 
             GUI.BeginFrame();
+            // As the engine calls OnGUI once per input event and once more to draw, a click is
+            // handled in a pass of its own, so the drawn frame shows what it changed.
+            if (Input.clickThisFrame)
+            {
+                foreach (var b in Snapshot()) if (b.started && b.isActiveAndEnabled) Call(b, "OnGUI");
+                GUI.BeginFrame();
+            }
             foreach (var b in Snapshot()) if (b.started && b.isActiveAndEnabled) Call(b, "OnGUI");
             GUI.EndFrame();
             Input.EndFrame();
