@@ -42,6 +42,8 @@ namespace StandIn
         public static readonly List<string> ChatLog = new List<string>();
         public static readonly List<(string name, Vector3 at)> Effects = new List<(string, Vector3)>();
         public static readonly List<(GameObject body, GameObject prefab)> Indicators = new List<(GameObject, GameObject)>();
+        /// <summary>Every message sent over the loopback network, as it was read back, with its destination.</summary>
+        public static readonly List<(R2API.Networking.Interfaces.INetMessage message, R2API.Networking.NetworkDestination to)> Sent = new List<(R2API.Networking.Interfaces.INetMessage, R2API.Networking.NetworkDestination)>();
         /// <summary>Where chat lines go as they happen (the example prints them).</summary>
         public static TextWriter Output = TextWriter.Null;
         public static bool IsPureClient { get; private set; }
@@ -65,6 +67,7 @@ namespace StandIn
             ChatLog.Clear();
             Effects.Clear();
             Indicators.Clear();
+            Sent.Clear();
             aimPoint = null;
         }
 
@@ -196,6 +199,15 @@ namespace StandIn
             IsPureClient = pureClient;
             NetworkServer.active = !pureClient;
             NetworkClient.active = true;
+        }
+
+        /// <summary>On a pure client, runs the action as the server (server active): what it sends to the clients arrives here as at a client.</summary>
+        public static void AsServer(Action action)
+        {
+            bool before = NetworkServer.active;
+            NetworkServer.active = true;
+            try { action(); }
+            finally { NetworkServer.active = before; }
         }
 
         public static CharacterMaster LocalMaster =>

@@ -114,6 +114,7 @@ namespace R2API.Networking.Interfaces
             message.Serialize(writer);
             var received = (INetMessage)Activator.CreateInstance(type);
             received.Deserialize(new NetworkReader(writer.ToArray()));
+            StandIn.Driver.Sent.Add((received, destination));
 
             bool server = NetworkServer.active;
             bool toServer = (destination & R2API.Networking.NetworkDestination.Server) != 0;
