@@ -138,6 +138,8 @@ namespace RoR2BaseDefense
             // case the metadata is dropped and no retry happens here.
             GameObject bodyObj = Util.FindNetworkObject(StructureBodyNetId);
             if (bodyObj == null) return;
+            // An id with no catalog entry is dropped too, before any component is added.
+            if (!IsEnergyCore && BuildableCatalog.GetDef((BuildableId)BuildableIdInt) == null) return;
 
             BuildableStructure structComp = bodyObj.GetComponent<BuildableStructure>();
             // The component is added on the client when missing, so this handler can run more than
@@ -168,8 +170,6 @@ namespace RoR2BaseDefense
             }
             else
             {
-                // An id with no catalog entry returns before any field is set, leaving an added
-                // component with default values.
                 BuildableId id = (BuildableId)BuildableIdInt;
                 BuildableDef def = BuildableCatalog.GetDef(id);
                 if (def == null) return;
