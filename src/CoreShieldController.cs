@@ -61,7 +61,7 @@ namespace RoR2BaseDefense
                 return;
             }
 
-            if (!IsBroken && CurrentCustomShield > 0f)
+            if (!IsBroken && MaxCustomShield > 0f)
             {
                 // A hit equal to the remaining shield is fully absorbed and leaves the shield at 0
                 // without breaking it. The break then happens on the next hit.
