@@ -890,11 +890,11 @@ namespace RoR2BaseDefense
             {
                 // With no rolled Titans, Siege treats the base as 2, so at least one extra Titan
                 // is added.
-                if (countTitan == 0) countTitan = 2;
+                int baseTitans = countTitan == 0 ? 2 : countTitan;
                 // Example: 4 rolled Titans gives ceil(6) = 6, so 2 are added. At least 1 is always
                 // added.
-                int additionalTitans = Mathf.CeilToInt(countTitan * 1.5f);
-                int extraToAdd = Mathf.Max(1, additionalTitans - countTitan);
+                int additionalTitans = Mathf.CeilToInt(baseTitans * 1.5f);
+                int extraToAdd = Mathf.Max(1, additionalTitans - baseTitans);
                 for (int e = 0; e < extraToAdd; e++)
                 {
                     pendingSpawns.Add(EnemyArchetype.Titan);
