@@ -19,19 +19,6 @@ namespace UnityEngine
         public static GUIContent none => new GUIContent();
     }
 
-    public class GUIStyleState
-    {
-        public Color textColor = Color.white;
-        public Texture2D background;
-    }
-
-    public class RectOffset
-    {
-        public int left, right, top, bottom;
-        public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-    }
-
     public class GUIStyle
     {
         public TextAnchor alignment;
@@ -39,18 +26,11 @@ namespace UnityEngine
         public FontStyle fontStyle;
         public bool richText;
         public bool wordWrap;
-        public bool clipping;
-        public GUIStyleState normal = new GUIStyleState();
-        public GUIStyleState hover = new GUIStyleState();
-        public RectOffset padding = new RectOffset();
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             alignment = other.alignment; fontSize = other.fontSize; fontStyle = other.fontStyle;
-            richText = other.richText; wordWrap = other.wordWrap; clipping = other.clipping;
-            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
-            hover = new GUIStyleState { textColor = other.hover.textColor, background = other.hover.background };
-            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
+            richText = other.richText; wordWrap = other.wordWrap;
         }
         public static GUIStyle none => new GUIStyle();
     }
@@ -59,7 +39,6 @@ namespace UnityEngine
     {
         public GUIStyle label = new GUIStyle { wordWrap = true };
         public GUIStyle box = new GUIStyle { alignment = TextAnchor.UpperCenter };
-        public GUIStyle button = new GUIStyle { alignment = TextAnchor.MiddleCenter };
     }
 
     public class Event
@@ -87,9 +66,6 @@ namespace UnityEngine
         internal static List<GuiRecord> lastFrame = new List<GuiRecord>();
 
         public static int depth;
-        public static Color color = Color.white;
-        public static Color backgroundColor = Color.white;
-        public static Color contentColor = Color.white;
         public static GUISkin skin { get; } = new GUISkin();
 
         private static Vector2 Offset => views.Count > 0 ? views.Peek().offset : Vector2.zero;
@@ -138,8 +114,6 @@ namespace UnityEngine
         public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("Box", position, content?.text);
 
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             Record("Button", position, content?.text);

@@ -34,7 +34,6 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> queuedDown = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> queuedUp = new HashSet<KeyCode>();
         internal static float queuedScroll, scroll;
@@ -45,9 +44,9 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            down.Clear(); up.Clear();
+            down.Clear();
             foreach (var k in queuedDown) { down.Add(k); held.Add(k); }
-            foreach (var k in queuedUp) { up.Add(k); held.Remove(k); }
+            foreach (var k in queuedUp) held.Remove(k);
             clickThisFrame = down.Contains(KeyCode.Mouse0);
             queuedDown.Clear(); queuedUp.Clear();
             scroll = queuedScroll;
@@ -64,7 +63,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            held.Clear(); down.Clear(); up.Clear(); queuedDown.Clear(); queuedUp.Clear(); releaseAfterFrame.Clear();
+            held.Clear(); down.Clear(); queuedDown.Clear(); queuedUp.Clear(); releaseAfterFrame.Clear();
             queuedScroll = scroll = 0f;
             clickThisFrame = false;
             pointer = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
@@ -72,11 +71,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
-        public static Vector3 mousePosition => new Vector3(pointer.x, Screen.height - pointer.y, 0f);
         public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? scroll : 0f;
     }
 

@@ -108,11 +108,6 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        internal override float? LocalHit(Vector3 o, Vector3 d) => null;
-    }
-
     internal static class Shapes
     {
         internal static float? Sphere(Vector3 o, Vector3 d, float r)
@@ -129,23 +124,15 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity;
-        public float mass = 1f;
-        public bool isKinematic;
+        /// <summary>A unit mass: an impulse or a velocity change adds to the velocity at once.</summary>
         public void AddForce(Vector3 force, ForceMode mode)
         {
-            switch (mode)
-            {
-                case ForceMode.VelocityChange: velocity += force; break;
-                case ForceMode.Impulse: velocity += force / mass; break;
-                default: velocity += force * Time.fixedDeltaTime / (mode == ForceMode.Force ? mass : 1f); break;
-            }
+            velocity += mode == ForceMode.VelocityChange || mode == ForceMode.Impulse ? force : force * Time.fixedDeltaTime;
         }
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~4;
-
         private static IEnumerable<RaycastHit> Hits(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             foreach (var go in World.objects.ToList())

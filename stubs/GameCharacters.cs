@@ -121,7 +121,6 @@ namespace RoR2
         public Rigidbody rigidbody => GetComponent<Rigidbody>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public Vector3 corePosition => transform.position + Vector3.up;
-        public Vector3 footPosition => transform.position;
 
         /// <summary>Stats from the base and level values; items change nothing here.</summary>
         public void RecalculateStats()

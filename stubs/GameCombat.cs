@@ -40,7 +40,6 @@ namespace RoR2
         public enum SortMode { None, Distance, Angle, DistanceAndAngle }
         public TeamMask teamMaskFilter;
         public Vector3 searchOrigin;
-        public Vector3 searchDirection;
         public float maxDistanceFilter = float.PositiveInfinity;
         public bool filterByLoS = true;
         public SortMode sortMode = SortMode.Distance;

@@ -211,7 +211,6 @@ namespace RoR2
         public bool Equals(PickupIndex other) => value == other.value;
         public override bool Equals(object obj) => obj is PickupIndex p && Equals(p);
         public override int GetHashCode() => value;
-        public ItemDef itemDef => value >= 0 && value < ItemCatalog.all.Count ? ItemCatalog.all[value] : null;
     }
 
     public static class PickupCatalog

@@ -55,10 +55,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         private void Log(string level, object data) => Console.WriteLine($"[{level,-7}: {SourceName}] {data}");
         public void LogInfo(object data) => Log("Info", data);
-        public void LogMessage(object data) => Log("Message", data);
-        public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }
 
@@ -69,7 +65,6 @@ namespace BepInEx.Configuration
         public string Section { get; internal set; }
         public string Key { get; internal set; }
         public string Description { get; internal set; }
-        public abstract object BoxedValue { get; }
         internal abstract void SetFromText(string text);
         internal abstract string ToText();
     }
@@ -78,9 +73,7 @@ namespace BepInEx.Configuration
     {
         private readonly ConfigFile file;
         private T value;
-        public T DefaultValue { get; }
-        internal ConfigEntry(ConfigFile file, T defaultValue) { this.file = file; DefaultValue = defaultValue; value = defaultValue; }
-        public override object BoxedValue => value;
+        internal ConfigEntry(ConfigFile file, T defaultValue) { this.file = file; value = defaultValue; }
 
         /// <summary>Setting a new value saves the file again.</summary>
         public T Value
@@ -115,12 +108,10 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         private readonly Dictionary<(string, string), string> fromFile = new Dictionary<(string, string), string>();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; }
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = configPath;
-            SaveOnConfigSet = true;
             if (File.Exists(configPath)) Read();
             if (saveOnInit) Save();
         }
@@ -158,7 +149,6 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            if (!SaveOnConfigSet) return;
             var sb = new StringBuilder();
             foreach (var group in entries.GroupBy(e => e.Section))
             {
@@ -181,7 +171,6 @@ namespace UnityEngine.AddressableAssets
     {
         private readonly T result;
         internal AsyncOperationHandle(T result) { this.result = result; }
-        public T Result => result;
         public T WaitForCompletion() => result;
     }
 

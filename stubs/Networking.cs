@@ -15,7 +15,6 @@ namespace UnityEngine.Networking
         public NetworkInstanceId(uint value) { Value = value; }
         public uint Value { get; }
         public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
-        public bool IsEmpty() => Value == 0;
         public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
         public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
         public bool Equals(NetworkInstanceId other) => Value == other.Value;
@@ -60,10 +59,8 @@ namespace UnityEngine.Networking
         public NetworkWriter() { w = new BinaryWriter(stream); }
         public byte[] ToArray() { w.Flush(); return stream.ToArray(); }
         public void Write(int value) => w.Write(value);
-        public void Write(uint value) => w.Write(value);
         public void Write(float value) => w.Write(value);
         public void Write(bool value) => w.Write(value);
-        public void Write(string value) => w.Write(value ?? "");
         public void Write(NetworkInstanceId value) => w.Write(value.Value);
         public void Write(Vector3 value) { w.Write(value.x); w.Write(value.y); w.Write(value.z); }
         public void Write(Quaternion value) { w.Write(value.x); w.Write(value.y); w.Write(value.z); w.Write(value.w); }
@@ -74,10 +71,8 @@ namespace UnityEngine.Networking
         private readonly BinaryReader r;
         public NetworkReader(byte[] buffer) { r = new BinaryReader(new MemoryStream(buffer)); }
         public int ReadInt32() => r.ReadInt32();
-        public uint ReadUInt32() => r.ReadUInt32();
         public float ReadSingle() => r.ReadSingle();
         public bool ReadBoolean() => r.ReadBoolean();
-        public string ReadString() => r.ReadString();
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(r.ReadUInt32());
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
@@ -86,14 +81,10 @@ namespace UnityEngine.Networking
 
 namespace R2API.Networking.Interfaces
 {
-    public interface ISerializableObject
+    public interface INetMessage
     {
         void Serialize(NetworkWriter writer);
         void Deserialize(NetworkReader reader);
-    }
-
-    public interface INetMessage : ISerializableObject
-    {
         void OnReceived();
     }
 

@@ -75,7 +75,6 @@ namespace StandIn
             now += Time.fixedDeltaTime;
             Time.time = (float)now;
             Time.deltaTime = Time.fixedDeltaTime;
-            Time.frameCount++;
             Input.BeginFrame();
 
             foreach (var b in Snapshot())
@@ -124,11 +123,6 @@ namespace StandIn
             coroutines.Add(c);
             Advance(c);
             return c;
-        }
-
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (var c in coroutines.Where(c => ReferenceEquals(c.owner, owner))) c.done = true;
         }
 
         private static void Advance(Coroutine c)
@@ -231,7 +225,6 @@ namespace StandIn
             pendingSceneLoad = null;
             now = 0;
             Time.time = 0f;
-            Time.frameCount = 0;
         }
 
         // ---------------- Instantiate ----------------
@@ -240,7 +233,6 @@ namespace StandIn
         {
             var copy = new GameObject(original.name + (parent == null && original.transform.parent == null ? "(Clone)" : ""));
             copy.layer = original.layer;
-            copy.tag = original.tag;
             copy.activeSelfField = original.activeSelfField;
             copy.transform.localPosition = original.transform.localPosition;
             copy.transform.localRotation = original.transform.localRotation;
