@@ -337,7 +337,7 @@ namespace RoR2
     public class EntityStateMachine : MonoBehaviour
     {
         public string customName;
-        public EntityState state { get; private set; }
+        private EntityState state;
         public void SetNextState(EntityState newNextState) => state = newNextState;
     }
 

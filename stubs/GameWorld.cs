@@ -100,7 +100,6 @@ namespace RoR2
             {
                 public readonly int nodeIndex;
                 public NodeIndex(int nodeIndex) { this.nodeIndex = nodeIndex; }
-                public static readonly NodeIndex invalid = new NodeIndex(-1);
             }
 
             internal readonly List<Vector3> nodes = new List<Vector3>();
