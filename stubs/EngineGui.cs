@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         public string text;
         public GUIContent() { text = ""; }
-        public GUIContent(string text) { this.text = text; }
         public static GUIContent none => new GUIContent();
     }
 
@@ -107,12 +106,8 @@ namespace UnityEngine
         }
 
         public static void DrawTexture(Rect position, Texture image) => Record("Texture", position, "");
-        public static void Label(Rect position, string text) => Record("Label", position, text);
         public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("Label", position, content?.text);
-        public static void Box(Rect position, string text) => Record("Box", position, text);
         public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("Box", position, content?.text);
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {

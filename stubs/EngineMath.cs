@@ -78,7 +78,6 @@ namespace UnityEngine
         /// <summary>Rotation about Z, then X, then Y, as the engine applies Euler angles.</summary>
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         public Vector3 eulerAngles
         {

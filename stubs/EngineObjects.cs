@@ -35,13 +35,7 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.persistent = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            if (original is GameObject go) return World.Clone(go, parent) as T;
-            if (original is Component c) return World.Clone(c.gameObject, parent).GetComponent(c.GetType()) as T;
-            throw new NotSupportedException("Instantiate of " + typeof(T).Name);
-        }
+        public static GameObject Instantiate(GameObject original, Transform parent) => World.Clone(original, parent);
         public override string ToString() => name;
     }
 
@@ -58,7 +52,6 @@ namespace UnityEngine
         public int layer;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -117,7 +110,6 @@ namespace UnityEngine
 
         private static bool Live(Component c) => !c.isDestroyed;
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => Live(c) && c is T);
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => Live(c) && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => components.Where(c => Live(c) && c is T).Cast<T>().ToArray();
         public bool TryGetComponent<T>(out T component)
         {
@@ -174,7 +166,6 @@ namespace UnityEngine
         public Transform transform => gameObjectField.transform;
         public override string name { get => gameObjectField.name; set => gameObjectField.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
@@ -266,10 +257,7 @@ namespace UnityEngine
             set => localRotation = parentField == null ? value : Quaternion.Inverse(parentField.rotation) * value;
         }
         public Vector3 lossyScale => parentField == null ? localScale : Vector3.Scale(parentField.lossyScale, localScale);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
