@@ -40,6 +40,7 @@ namespace RoR2BaseDefense
 
         private List<CharacterMaster> aliveWaveEnemies = new List<CharacterMaster>();
         private bool lastFiveHighlightActive = false;
+        private bool waveSpawnInProgress = false;
 
         private Dictionary<NetworkInstanceId, PlayerMatchStats> playerStats = new Dictionary<NetworkInstanceId, PlayerMatchStats>();
         private HashSet<NetworkInstanceId> currentlyRespawningPlayers = new HashSet<NetworkInstanceId>();
@@ -123,9 +124,9 @@ namespace RoR2BaseDefense
         }
 
         /// <summary>
-        /// Once a wave is down to 1–5 living enemies, their body net ids are sent to all clients
-        /// and each body gets a position indicator. The indicator is requested once per body; the
-        /// set is cleared when the highlight ends.
+        /// Once a wave has finished spawning and is down to 1–5 living enemies, their body net ids
+        /// are sent to all clients and each body gets a position indicator. The indicator is
+        /// requested once per body; the set is cleared when the highlight ends.
         /// </summary>
         private void CheckAndUpdateLastFiveEnemiesHighlight()
         {
@@ -134,8 +135,8 @@ namespace RoR2BaseDefense
             aliveWaveEnemies.RemoveAll(m => m == null || !m.hasBody || m.GetBody().healthComponent == null || !m.GetBody().healthComponent.alive);
 
             // A count of 0 does not trigger the highlight, so an emptied wave goes to the clearing
-            // branch.
-            bool triggerHighlight = IsWaveActive && aliveWaveEnemies.Count > 0 && aliveWaveEnemies.Count <= 5;
+            // branch. While enemies are still spawning, the first few are not the last five.
+            bool triggerHighlight = IsWaveActive && !waveSpawnInProgress && aliveWaveEnemies.Count > 0 && aliveWaveEnemies.Count <= 5;
 
             if (triggerHighlight)
             {
@@ -606,7 +607,9 @@ namespace RoR2BaseDefense
 
                 HealCoreBetweenWaves();
 
+                waveSpawnInProgress = true;
                 yield return StartCoroutine(SpawnWaveEnemiesCoroutine(CurrentWave));
+                waveSpawnInProgress = false;
 
                 // Polled every 0.5 s rather than per death. The list is pruned here too, so the
                 // wave ends even if the 0.2 s highlight tick is skipped.

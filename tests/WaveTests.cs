@@ -337,33 +337,30 @@ namespace Tests
         {
             StartMatch();
             PressG();
-            CharacterBody first = BodyOf(seen[0]);
-            Driver.Aim(first.corePosition);
-            Driver.Wait(0.5f);
-
-            Assert.Equal(1, ChatCount("[СКАНЕР ЯДРА] Осталось всего 1 врагов!"));
-            Assert.Equal(new[] { first.GetComponent<NetworkIdentity>().netId }, ClientHudState.HighlightedEnemyBodyNetIds);
-            Assert.True(first.GetComponent<Highlight>().isOn);
-            Assert.Single(Driver.Indicators, i => i.body == first.gameObject);
-            Assert.Contains("🎯 ЦЕЛЬ [", Driver.ScreenText());
-
-            // Six living: the highlight ends; shot down to two: it starts again, once.
-            RunUntil(() => seen.Count == 6);
-            Driver.Wait(0.3f);
-            Assert.Empty(ClientHudState.HighlightedEnemyBodyNetIds);
-            Assert.DoesNotContain("ЦЕЛЬ", Driver.ScreenText());
             int total = ChatNumbers("НАЧАЛАСЬ! Всего врагов:").Last();
+
+            // While the wave still spawns, its first few enemies are not the last five.
+            RunUntil(() => seen.Count == 3);
+            Driver.Wait(0.5f);
+            Assert.Equal(0, ChatCount("[СКАНЕР ЯДРА]"));
+            Assert.Empty(ClientHudState.HighlightedEnemyBodyNetIds);
+
+            // All spawned, then shot down to two: announced once, highlighted, indicated, marked.
             RunUntil(() => seen.Count == total);
             var last = LivingEnemies.Take(2).ToList();
             foreach (var b in LivingEnemies.Skip(2)) Hit(b, Local.GetBodyObject());
-            int mark = Driver.Indicators.Count;
+            Driver.Aim(last[0].corePosition);
             Driver.Wait(1f);
-            Assert.Equal(1, ChatCount("[СКАНЕР ЯДРА] Осталось всего 2 врагов!"));
+            Assert.Equal(1, ChatCount("[СКАНЕР ЯДРА]"));
+            Assert.True(ChatHas("[СКАНЕР ЯДРА] Осталось всего 2 врагов!"));
             Assert.Equal(last.Select(b => b.GetComponent<NetworkIdentity>().netId), ClientHudState.HighlightedEnemyBodyNetIds);
-            Assert.Equal(last.Select(b => b.gameObject), Driver.Indicators.Skip(mark).Select(i => i.body));
+            Assert.True(last[0].GetComponent<Highlight>().isOn);
+            Assert.Equal(last.Select(b => b.gameObject), Driver.Indicators.Select(i => i.body));
+            Assert.Contains("🎯 ЦЕЛЬ [", Driver.ScreenText());
 
             ClearWave();
             Assert.Empty(ClientHudState.HighlightedEnemyBodyNetIds);
+            Assert.DoesNotContain("ЦЕЛЬ", Driver.ScreenText());
         }
 
         // ---------------- 6. Clear ----------------
