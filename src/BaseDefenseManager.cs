@@ -1018,7 +1018,7 @@ namespace RoR2BaseDefense
                 switch (archetype)
                 {
                     case EnemyArchetype.Swarm: prefabAddress = (UnityEngine.Random.value > 0.45f) ? "RoR2/Base/Beetle/BeetleMaster.prefab" : "RoR2/Base/Lemurian/LemurianMaster.prefab"; break;
-                    case EnemyArchetype.Demolition: prefabAddress = (wave >= 5 && UnityEngine.Random.value > 0.5f) ? "RoR2/Base/ClayBruiser/ClayBruiserMaster.prefab" : (UnityEngine.Random.value > 0.5f ? "RoR2/Base/BeetleGland/BeetleGuardMaster.prefab" : "RoR2/Base/Bison/BisonMaster.prefab"); break;
+                    case EnemyArchetype.Demolition: prefabAddress = (wave >= 5 && UnityEngine.Random.value > 0.5f) ? "RoR2/Base/ClayBruiser/ClayBruiserMaster.prefab" : (UnityEngine.Random.value > 0.5f ? "RoR2/Base/Beetle/BeetleGuardMaster.prefab" : "RoR2/Base/Bison/BisonMaster.prefab"); break;
                     case EnemyArchetype.Titan: prefabAddress = GetHeavyNonBossTitanAddress(wave); break;
                     default: prefabAddress = (UnityEngine.Random.value > 0.5f) ? "RoR2/Base/Wisp/WispMaster.prefab" : "RoR2/Base/Imp/ImpMaster.prefab"; break;
                 }
