@@ -59,6 +59,11 @@ namespace RoR2BaseDefense
         private void OnDestroy()
         {
             if (ghostPreviewRoot != null) Destroy(ghostPreviewRoot);
+            // The generated textures and material copies belong to this controller alone.
+            foreach (UnityEngine.Object generated in new UnityEngine.Object[] { ghostMatValidGreen, ghostMatInvalidRed, darkPanelTex, hpBarTex, shieldBarTex, brokenShieldBarTex, cardBgTex, cardHoverTex, activeTabTex, pulseReadyTex, wallhackBoxTex, bossBannerBgTex })
+            {
+                if (generated != null) Destroy(generated);
+            }
         }
 
         /// <summary>
