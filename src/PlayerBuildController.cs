@@ -472,6 +472,8 @@ namespace RoR2BaseDefense
                         found = hb.healthComponent.GetComponent<BuildableStructure>();
                     }
                 }
+                // Terrain and world walls stop the ray, so nothing behind them is picked.
+                if (found == null && h.collider.gameObject.layer == LayerIndex.world.intVal) break;
 
                 // Dead structures, or ones without a body or health component, are passed over so
                 // the next hit further along the ray can be chosen.
