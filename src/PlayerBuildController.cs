@@ -671,9 +671,8 @@ namespace RoR2BaseDefense
             curY += 26f;
 
             Rect pulseRect = new Rect(startX + 40f, curY, panelW - 80f, 28f);
-            // A small 0.05 tolerance makes the pulse ready a moment before the timer reaches
-            // exactly zero.
-            bool pulseReady = ClientHudState.CorePulseCooldownTimer <= 0.05f;
+            // Ready only at zero, the same test the request makes, so a ready button always fires.
+            bool pulseReady = ClientHudState.CorePulseCooldownTimer <= 0f;
             bool isPulseHover = pulseRect.Contains(Event.current.mousePosition);
             GUI.DrawTexture(pulseRect, pulseReady ? (isPulseHover ? cardHoverTex : pulseReadyTex) : cardBgTex);
             string pulseText = pulseReady
