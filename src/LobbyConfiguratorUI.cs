@@ -45,6 +45,15 @@ namespace RoR2BaseDefense
             toggleOffTex = MakeTex(new Color(0.65f, 0.18f, 0.18f, 0.95f));
         }
 
+        private void OnDestroy()
+        {
+            // The generated textures belong to this window alone and go with it.
+            foreach (Texture2D generated in new Texture2D[] { windowBgTex, headerBgTex, sectionBgTex, btnNormalTex, btnHoverTex, toggleOnTex, toggleOffTex })
+            {
+                if (generated != null) Destroy(generated);
+            }
+        }
+
         /// <summary>
         /// A 2x2 texture filled with one colour, stretched by GUI.DrawTexture into a flat panel of
         /// any size; Apply uploads the pixels, without it the texture keeps its default contents.
