@@ -855,18 +855,18 @@ namespace RoR2BaseDefense
             // Base count is 10 + 5 per wave, plus 35 % for each extra player. Example: wave 3 with
             // 2 players gives 25 × 1.35 = 33.75, rounded to 34. Elite Vanguard halves this to 17,
             // with a minimum of 3.
-            int dynamicTotal = Mathf.RoundToInt((10 + wave * 5) * (1f + (playerCount - 1) * 0.35f));
+            int spawnRollCount = Mathf.RoundToInt((10 + wave * 5) * (1f + (playerCount - 1) * 0.35f));
             if (ActiveWaveMutator == WaveMutatorType.EliteVanguard)
             {
-                dynamicTotal = Mathf.Max(3, Mathf.RoundToInt(dynamicTotal * 0.5f));
+                spawnRollCount = Mathf.Max(3, Mathf.RoundToInt(spawnRollCount * 0.5f));
             }
 
             List<EnemyArchetype> pendingSpawns = new List<EnemyArchetype>();
             int countSwarm = 0, countBasic = 0, countDemo = 0, countTitan = 0, countDestroyer = 0;
 
-            // dynamicTotal counts rolls, not enemies. A Swarm roll adds a group of 2–3 (1 under
+            // Each roll is one archetype, not one enemy. A Swarm roll adds a group of 2–3 (1 under
             // Elite Vanguard), so the real total is usually higher.
-            for (int i = 0; i < dynamicTotal; i++)
+            for (int i = 0; i < spawnRollCount; i++)
             {
                 EnemyArchetype arch = ChooseWaveArchetype(wave);
                 if (arch == EnemyArchetype.Swarm)
@@ -896,8 +896,8 @@ namespace RoR2BaseDefense
                 int baseTitans = countTitan == 0 ? 2 : countTitan;
                 // Example: 4 rolled Titans gives ceil(6) = 6, so 2 are added. At least 1 is always
                 // added.
-                int additionalTitans = Mathf.CeilToInt(baseTitans * 1.5f);
-                int extraToAdd = Mathf.Max(1, additionalTitans - baseTitans);
+                int targetTitans = Mathf.CeilToInt(baseTitans * 1.5f);
+                int extraToAdd = Mathf.Max(1, targetTitans - baseTitans);
                 for (int e = 0; e < extraToAdd; e++)
                 {
                     pendingSpawns.Add(EnemyArchetype.Titan);
@@ -916,10 +916,10 @@ namespace RoR2BaseDefense
                 });
             }
 
-            string bossPrefix = (wave % 10 == 0) ? " [БОСС-ВОЛНА: УНИЧТОЖИТЕЛЬ!]" : "";
+            string bossSuffix = (wave % 10 == 0) ? " [БОСС-ВОЛНА: УНИЧТОЖИТЕЛЬ!]" : "";
             Chat.SendBroadcastChat(new Chat.SimpleChatMessage
             {
-                baseToken = $"<color=#FF6600>=== ВОЛНА {wave}/{MaxWaves}{bossPrefix} НАЧАЛАСЬ! Всего врагов: {pendingSpawns.Count} ===</color>"
+                baseToken = $"<color=#FF6600>=== ВОЛНА {wave}/{MaxWaves}{bossSuffix} НАЧАЛАСЬ! Всего врагов: {pendingSpawns.Count} ===</color>"
             });
 
             string destroyerCompStr = (countDestroyer > 0) ? $" | <color=#FF3333>Уничтожитель: <b>{countDestroyer}</b></color>" : "";
@@ -1115,8 +1115,8 @@ namespace RoR2BaseDefense
         /// </summary>
         private Vector3 FindPerimeterSpawnPoint(float minRadius, float maxRadius)
         {
-            Vector2 randomDir = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(minRadius, maxRadius);
-            Vector3 rawTarget = mapCenterPosition + new Vector3(randomDir.x, 4.0f, randomDir.y);
+            Vector2 randomOffset = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(minRadius, maxRadius);
+            Vector3 rawTarget = mapCenterPosition + new Vector3(randomOffset.x, 4.0f, randomOffset.y);
 
             Navigation.NodeGraph graph = SceneInfo.instance != null ? SceneInfo.instance.groundNodes : null;
             if (graph != null)
@@ -1246,8 +1246,8 @@ namespace RoR2BaseDefense
             {
                 if (!playerMaster.hasBody || !playerMaster.GetBody().healthComponent.alive)
                 {
-                    Vector3 core = mapCenterPosition + new Vector3(UnityEngine.Random.Range(-5f, 5f), 2.5f, UnityEngine.Random.Range(-5f, 5f));
-                    playerMaster.Respawn(core, Quaternion.identity, false);
+                    Vector3 respawnPos = mapCenterPosition + new Vector3(UnityEngine.Random.Range(-5f, 5f), 2.5f, UnityEngine.Random.Range(-5f, 5f));
+                    playerMaster.Respawn(respawnPos, Quaternion.identity, false);
                     Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "<color=#66FFAA>[ВОЗРОЖДЕНИЕ] Защитник возрожден у Энергетического Ядра!</color>" });
                 }
             }
@@ -1294,14 +1294,14 @@ namespace RoR2BaseDefense
         {
             BuildableStructure closest = null;
             float minDist = maxRadius * maxRadius;
-            foreach (var str in ActiveStructures)
+            foreach (var structure in ActiveStructures)
             {
-                if (str == null || str.IsEnergyCore || str.Body == null || !str.Body.healthComponent.alive) continue;
-                float d = (str.Body.corePosition - fromPos).sqrMagnitude;
+                if (structure == null || structure.IsEnergyCore || structure.Body == null || !structure.Body.healthComponent.alive) continue;
+                float d = (structure.Body.corePosition - fromPos).sqrMagnitude;
                 if (d < minDist)
                 {
                     minDist = d;
-                    closest = str;
+                    closest = structure;
                 }
             }
             return closest != null ? closest.Body.gameObject : null;
