@@ -658,9 +658,9 @@ namespace RoR2BaseDefense
             {
                 // The static flag is raised only around this one heal call and lowered right
                 // after, so it covers this heal alone.
-                BuildableStructure.AllowRepairStationHeal = true;
+                BuildableStructure.AllowStructureHeal = true;
                 coreBody.healthComponent.HealFraction(healFraction, default(ProcChainMask));
-                BuildableStructure.AllowRepairStationHeal = false;
+                BuildableStructure.AllowStructureHeal = false;
             }
         }
 

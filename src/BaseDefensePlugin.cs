@@ -403,9 +403,9 @@ namespace RoR2BaseDefense
         {
             if (EnableMode.Value && self != null && self.GetComponent<BuildableStructure>() != null)
             {
-                // Structures refuse all healing unless the repair-station flag is currently set,
+                // Structures refuse all healing unless the structure-heal flag is currently set,
                 // so regen and other heal sources do nothing to them.
-                if (BuildableStructure.AllowRepairStationHeal == false)
+                if (!BuildableStructure.AllowStructureHeal)
                 {
                     return 0f;
                 }

@@ -588,8 +588,7 @@ namespace RoR2BaseDefense
                 // WaitForCompletion blocks the calling thread until the Addressables load
                 // finishes, so the first call for each def can stall the frame. Later calls return
                 // from the cache above.
-                var handle = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<Texture2D>(def.IconAddress);
-                var tex = handle.WaitForCompletion();
+                var tex = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<Texture2D>(def.IconAddress).WaitForCompletion();
                 if (tex != null)
                 {
                     def.CachedIcon = tex;

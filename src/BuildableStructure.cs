@@ -14,7 +14,7 @@ namespace RoR2BaseDefense
 {
     public class BuildableStructure : MonoBehaviour
     {
-        public static bool AllowRepairStationHeal;
+        public static bool AllowStructureHeal;
 
         public BuildableId Id;
         public int UpgradeLevel = 1;
@@ -399,7 +399,7 @@ namespace RoR2BaseDefense
 
                     // Alpha pulses between 0.14 and 0.30 with the sine wave.
                     float pulseAlpha = 0.14f + (0.16f * (0.5f + 0.5f * Mathf.Sin(Time.time * 2.1f)));
-                    Color headerColor = Color.Lerp(new Color(0.08f, 0.10f, 0.13f), cachedThemeColor, pulseAlpha);
+                    Color ringColor = Color.Lerp(new Color(0.08f, 0.10f, 0.13f), cachedThemeColor, pulseAlpha);
                     Color emitColor = cachedThemeColor * (pulseAlpha * 1.35f);
 
                     foreach (Renderer rend in cachedRadiusRingRenderers)
@@ -412,7 +412,7 @@ namespace RoR2BaseDefense
                         // A shared property block keeps the shared material unchanged while
                         // tinting each renderer.
                         rend.GetPropertyBlock(radiusPropBlock);
-                        radiusPropBlock.SetColor("_Color", headerColor);
+                        radiusPropBlock.SetColor("_Color", ringColor);
                         radiusPropBlock.SetColor("_EmColor", emitColor);
                         rend.SetPropertyBlock(radiusPropBlock);
                     }
@@ -475,8 +475,8 @@ namespace RoR2BaseDefense
                     // 28 degrees.
                     pitchX = (Id == BuildableId.TeslaTurret || Id == BuildableId.MortarTurret) ? 0f : Mathf.Clamp(pitchX, -32f, 28f);
 
-                    Quaternion smoothedLocal = Quaternion.Euler(pitchX, euler.y, 0f);
-                    cachedRotatingHead.localRotation = Quaternion.Slerp(cachedRotatingHead.localRotation, smoothedLocal, Time.deltaTime * 10f);
+                    Quaternion clampedLocalRot = Quaternion.Euler(pitchX, euler.y, 0f);
+                    cachedRotatingHead.localRotation = Quaternion.Slerp(cachedRotatingHead.localRotation, clampedLocalRot, Time.deltaTime * 10f);
                 }
 
                 if (cachedGatlingBarrels != null)
@@ -800,7 +800,7 @@ namespace RoR2BaseDefense
 
         private void DamageEnemiesOnSpikePlatform()
         {
-            BlastAttack blast = new BlastAttack
+            new BlastAttack
             {
                 attacker = gameObject,
                 inflictor = gameObject,
@@ -813,8 +813,7 @@ namespace RoR2BaseDefense
                 crit = false,
                 damageType = DamageType.BleedOnHit,
                 procCoefficient = 0.3f
-            };
-            blast.Fire();
+            }.Fire();
         }
 
         private void CheckAndLaunchSpringTrap()
@@ -955,7 +954,7 @@ namespace RoR2BaseDefense
         private void DistributeGeneratorGold()
         {
             uint goldAmount = (uint)Mathf.Max(1, BaseDefensePlugin.MoneyGenTickAmount.Value + ((UpgradeLevel - 1) * 3));
-            float range = 64f;
+            float sqrRange = 64f;
 
             foreach (var controller in PlayerCharacterMasterController.instances)
             {
@@ -965,9 +964,9 @@ namespace RoR2BaseDefense
                     if (playerBody != null && playerBody.healthComponent != null && playerBody.healthComponent.alive)
                     {
                         float sqrDist = (playerBody.corePosition - transform.position).sqrMagnitude;
-                        // The comparison is against the squared distance, so with range 64 a
-                        // player collects gold only within 8 units of the generator.
-                        if (sqrDist <= range)
+                        // The comparison is against the squared distance, so a player collects
+                        // gold only within 8 units of the generator.
+                        if (sqrDist <= sqrRange)
                         {
                             controller.master.GiveMoney(goldAmount);
                             BaseDefenseManager.Instance?.RecordPlayerMoneyEarned(controller.master, (int)goldAmount);
@@ -1015,7 +1014,7 @@ namespace RoR2BaseDefense
 
             // While this flag is set, other code may let station heals through to structures; it
             // is reset in the finally block so an exception during the loop cannot leave it on.
-            AllowRepairStationHeal = true;
+            AllowStructureHeal = true;
             try
             {
                 foreach (BuildableStructure buildable in BaseDefenseManager.Instance.ActiveStructures)
@@ -1036,7 +1035,7 @@ namespace RoR2BaseDefense
             }
             finally
             {
-                AllowRepairStationHeal = false;
+                AllowStructureHeal = false;
             }
         }
     }

@@ -117,7 +117,7 @@ namespace RoR2BaseDefense
 
             // Heal is only allowed through while this flag is set. The finally block resets it
             // even if a heal throws, so ordinary healing stays blocked afterwards.
-            BuildableStructure.AllowRepairStationHeal = true;
+            BuildableStructure.AllowStructureHeal = true;
             try
             {
                 foreach (var s in BaseDefenseManager.Instance.ActiveStructures)
@@ -126,14 +126,13 @@ namespace RoR2BaseDefense
                     float missing = s.Body.healthComponent.fullHealth - s.Body.healthComponent.health;
                     if (missing > 0.5f)
                     {
-                        float healAmt = missing * repairFraction;
-                        s.Body.healthComponent.Heal(healAmt, default, true);
+                        s.Body.healthComponent.Heal(missing * repairFraction, default, true);
                     }
                 }
             }
             finally
             {
-                BuildableStructure.AllowRepairStationHeal = false;
+                BuildableStructure.AllowStructureHeal = false;
             }
 
             Chat.SendBroadcastChat(new Chat.SimpleChatMessage
@@ -237,8 +236,8 @@ namespace RoR2BaseDefense
                 structBody.healthComponent.health = structBody.maxHealth;
 
                 // Every id except MachineGunTurret gets true here.
-                bool isTurret = (id != BuildableId.MachineGunTurret);
-                VanillaVisualBuilder.StripTurretMechanicsAndHideMesh(structBody.gameObject, isTurret);
+                bool disableVanillaGun = (id != BuildableId.MachineGunTurret);
+                VanillaVisualBuilder.StripTurretMechanicsAndHideMesh(structBody.gameObject, disableVanillaGun);
                 VanillaVisualBuilder.ApplyStructureVisualsAndColliders(structBody.gameObject, def, pos, rot);
 
                 BuildableStructure comp = structBody.gameObject.AddComponent<BuildableStructure>();
@@ -254,11 +253,11 @@ namespace RoR2BaseDefense
 
                 BaseDefenseManager.Instance?.RecordStructureBuilt(builderMaster);
 
-                NetworkIdentity structNetId = structBody.GetComponent<NetworkIdentity>();
-                if (structNetId != null)
+                NetworkIdentity structIdentity = structBody.GetComponent<NetworkIdentity>();
+                if (structIdentity != null)
                 {
                     // Clients receive the metadata only when the body has a NetworkIdentity.
-                    new NetSyncStructureMetadata(structNetId.netId, ownerNetId, id, def.Cost, pos, rot, false).Send(NetworkDestination.Clients);
+                    new NetSyncStructureMetadata(structIdentity.netId, ownerNetId, id, def.Cost, pos, rot, false).Send(NetworkDestination.Clients);
                 }
             }
         }
@@ -325,18 +324,18 @@ namespace RoR2BaseDefense
             // upgrade. Unlike the global repair, this path has no finally around the flag.
             if (healBonusFill > 0f)
             {
-                BuildableStructure.AllowRepairStationHeal = true;
+                BuildableStructure.AllowStructureHeal = true;
                 body.healthComponent.Heal(healBonusFill, default, true);
-                BuildableStructure.AllowRepairStationHeal = false;
+                BuildableStructure.AllowStructureHeal = false;
             }
 
             EffectManager.SimpleEffect(LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/LevelUpEffect"), body.corePosition, Quaternion.identity, true);
 
-            if (body.TryGetComponent(out NetworkIdentity netId))
+            if (body.TryGetComponent(out NetworkIdentity identity))
             {
                 // Sends the resulting base stats rather than the deltas, so clients end up with
                 // the same absolute values.
-                new NetSyncStructureUpgrade(netId.netId, structure.UpgradeLevel, structure.OriginalCost, body.baseMaxHealth, body.baseDamage, body.baseArmor, structure.SpringUsesRemaining).Send(NetworkDestination.Clients);
+                new NetSyncStructureUpgrade(identity.netId, structure.UpgradeLevel, structure.OriginalCost, body.baseMaxHealth, body.baseDamage, body.baseArmor, structure.SpringUsesRemaining).Send(NetworkDestination.Clients);
             }
         }
 
