@@ -185,7 +185,7 @@ namespace RoR2BaseDefense
                 col.size = size;
                 col.center = Vector3.zero;
             }
-            ExpandHurtBoxForBarricade(bodyObj, size);
+            ExpandHurtBoxes(bodyObj, size);
         }
 
         public static void SetupBlockOrTrapCollidersOnly(GameObject bodyObj, BuildableDef def)
@@ -224,12 +224,11 @@ namespace RoR2BaseDefense
                     AddExtraWorldCollider(bodyObj, new Vector3(0f, 2.8f, 0f), new Vector3(3.4f, 0.8f, 0.7f), rot);
                     AddExtraWorldCollider(bodyObj, new Vector3(-1.25f, 1.8f, 0f), new Vector3(0.9f, 1.2f, 0.7f), rot);
                     AddExtraWorldCollider(bodyObj, new Vector3(1.25f, 1.8f, 0f), new Vector3(0.9f, 1.2f, 0.7f), rot);
-                    ExpandHurtBoxForBarricade(bodyObj, new Vector3(3.4f, 3.2f, 0.9f));
+                    ExpandHurtBoxes(bodyObj, new Vector3(3.4f, 3.2f, 0.9f));
                     break;
                 case BuildableId.DoorBlock:
                     centerOffset = new Vector3(0f, 1.6f, 0f); physSize = new Vector3(3.4f, 3.2f, 0.7f);
-                    GameObject doorCol = AddWorldColliderAndHurtBox(bodyObj, centerOffset, physSize, rot);
-                    doorCol.name = "DoorWorldBlocker";
+                    AddWorldColliderAndHurtBox(bodyObj, centerOffset, physSize, rot).name = "DoorWorldBlocker";
                     AddExtraWorldCollider(bodyObj, new Vector3(-1.45f, 1.6f, 0f), new Vector3(0.55f, 3.2f, 0.8f), rot);
                     AddExtraWorldCollider(bodyObj, new Vector3(1.45f, 1.6f, 0f), new Vector3(0.55f, 3.2f, 0.8f), rot);
                     break;
@@ -359,7 +358,7 @@ namespace RoR2BaseDefense
                     {
                         for (int z = -1; z <= 1; z++)
                         {
-                            CreateBoxPart(visualRoot, new Vector3(x * 1.0f, 0.4f, z * 1.0f), new Vector3(0.25f, 0.55f, 0.25f), Quaternion.Euler(0f, 45f, 0f), glowMat);
+                            CreateBoxPart(visualRoot, new Vector3(x, 0.4f, z), new Vector3(0.25f, 0.55f, 0.25f), Quaternion.Euler(0f, 45f, 0f), glowMat);
                         }
                     }
                     break;
@@ -382,7 +381,7 @@ namespace RoR2BaseDefense
             Material themeMat = CreateSolidMaterial(Color.Lerp(new Color(0.22f,0.26f,0.32f), def.ThemeColor, 0.45f));
             Material glowMat = CreateGlowingMaterial(def.ThemeColor, 2.4f);
 
-            // 1. SHARED BASE
+            // SHARED BASE
             CreatePrimitivePart(PrimitiveType.Cylinder, visualRoot, new Vector3(0f, 0.12f, 0f), new Vector3(1.55f, 0.12f, 1.55f), Quaternion.identity, darkMat);
             for (int i = 0; i < 4; i++)
             {
@@ -394,7 +393,7 @@ namespace RoR2BaseDefense
             CreatePrimitivePart(PrimitiveType.Cylinder, visualRoot, new Vector3(0f, 0.62f, 0f), new Vector3(0.62f, 0.45f, 0.62f), Quaternion.identity, steelMat);
             CreatePrimitivePart(PrimitiveType.Cylinder, visualRoot, new Vector3(0f, 0.95f, 0f), new Vector3(0.78f, 0.08f, 0.78f), Quaternion.identity, glowMat);
 
-            // 2. TURRET HEAD GIMBAL & UNIQUE VISUAL ATTACHMENTS
+            // TURRET HEAD GIMBAL & UNIQUE VISUAL ATTACHMENTS
             GameObject headGimbal = new GameObject("TurretRotatingHead");
             headGimbal.transform.SetParent(visualRoot, false);
             headGimbal.transform.localPosition = new Vector3(0f, 1.02f, 0f);
@@ -648,7 +647,7 @@ namespace RoR2BaseDefense
             col.size = size;
             col.center = Vector3.zero;
 
-            ExpandHurtBoxForBarricade(bodyObj, size);
+            ExpandHurtBoxes(bodyObj, size);
             return boxObj;
         }
 
@@ -700,40 +699,40 @@ namespace RoR2BaseDefense
             }
         }
 
-        private static void ExpandHurtBoxForBarricade(GameObject bodyObj, Vector3 size)
+        private static void ExpandHurtBoxes(GameObject bodyObj, Vector3 size)
         {
             ModelLocator locator = bodyObj.GetComponent<ModelLocator>();
             if (locator != null && locator.modelTransform != null)
             {
-                HurtBox[] diagnosticHurtboxes = locator.modelTransform.GetComponentsInChildren<HurtBox>(true);
-                foreach(var diagHurtbox in diagnosticHurtboxes)
+                HurtBox[] hurtBoxes = locator.modelTransform.GetComponentsInChildren<HurtBox>(true);
+                foreach(var hurtBox in hurtBoxes)
                 {
-                    diagHurtbox.gameObject.SetActive(true);
-                    diagHurtbox.enabled = true;
+                    hurtBox.gameObject.SetActive(true);
+                    hurtBox.enabled = true;
 
-                    BoxCollider diagBox = diagHurtbox.GetComponent<BoxCollider>();
-                    if (diagBox != null)
+                    BoxCollider boxCollider = hurtBox.GetComponent<BoxCollider>();
+                    if (boxCollider != null)
                     {
-                        diagBox.enabled = true;
-                        diagBox.isTrigger = false;
-                        diagBox.size = size * 1.15f;
+                        boxCollider.enabled = true;
+                        boxCollider.isTrigger = false;
+                        boxCollider.size = size * 1.15f;
                     }
 
-                    SphereCollider diagSphere = diagHurtbox.GetComponent<SphereCollider>();
-                    if (diagSphere != null)
+                    SphereCollider sphereCollider = hurtBox.GetComponent<SphereCollider>();
+                    if (sphereCollider != null)
                     {
-                        diagSphere.enabled = true;
-                        diagSphere.isTrigger = false;
-                        diagSphere.radius = Mathf.Max(size.x, Mathf.Max(size.y, size.z)) * 0.65f;
+                        sphereCollider.enabled = true;
+                        sphereCollider.isTrigger = false;
+                        sphereCollider.radius = Mathf.Max(size.x, Mathf.Max(size.y, size.z)) * 0.65f;
                     }
 
-                    CapsuleCollider diagCapsule = diagHurtbox.GetComponent<CapsuleCollider>();
-                    if (diagCapsule != null)
+                    CapsuleCollider capsuleCollider = hurtBox.GetComponent<CapsuleCollider>();
+                    if (capsuleCollider != null)
                     {
-                        diagCapsule.enabled = true;
-                        diagCapsule.isTrigger = false;
-                        diagCapsule.radius = Mathf.Max(size.x, size.z) * 0.6f;
-                        diagCapsule.height = Mathf.Max(size.y, 1.5f);
+                        capsuleCollider.enabled = true;
+                        capsuleCollider.isTrigger = false;
+                        capsuleCollider.radius = Mathf.Max(size.x, size.z) * 0.6f;
+                        capsuleCollider.height = Mathf.Max(size.y, 1.5f);
                     }
                 }
             }
