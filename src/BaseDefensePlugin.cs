@@ -36,9 +36,9 @@ namespace RoR2BaseDefense
 
         // 2. Energy Core Progression
         public static ConfigEntry<float> CoreBaseHealth;
-        public static ConfigEntry<float> CoreHealthPerWave;
+        public static ConfigEntry<float> CoreHealthPerUpgrade;
         public static ConfigEntry<float> CoreBaseShield;
-        public static ConfigEntry<float> CoreShieldPerWave;
+        public static ConfigEntry<float> CoreShieldPerUpgrade;
         public static ConfigEntry<float> CoreShieldRechargeDelay;
 
         // 3. Controls
@@ -145,9 +145,9 @@ namespace RoR2BaseDefense
 
             // 2. Energy Core Progression
             CoreBaseHealth = Config.Bind("2. Energy Core", "CoreBaseHealth", 3500f, "Базовое здоровье Энергетического Ядра.");
-            CoreHealthPerWave = Config.Bind("2. Energy Core", "CoreHealthPerUpgrade", 500f, "Прирост макс. здоровья Ядра за каждую прокачку.");
+            CoreHealthPerUpgrade = Config.Bind("2. Energy Core", "CoreHealthPerUpgrade", 500f, "Прирост макс. здоровья Ядра за каждую прокачку.");
             CoreBaseShield = Config.Bind("2. Energy Core", "CoreBaseShield", 1500f, "Базовый дополнительный щит Ядра.");
-            CoreShieldPerWave = Config.Bind("2. Energy Core", "CoreShieldPerUpgrade", 250f, "Прирост макс. щита Ядра за каждую прокачку.");
+            CoreShieldPerUpgrade = Config.Bind("2. Energy Core", "CoreShieldPerUpgrade", 250f, "Прирост макс. щита Ядра за каждую прокачку.");
             CoreShieldRechargeDelay = Config.Bind("2. Energy Core", "ShieldRechargeTime", 30f, "Время перезарядки пробитого щита (в секундах).");
 
             // 3. Controls
@@ -238,7 +238,7 @@ namespace RoR2BaseDefense
 
         private void HooksInit()
         {
-            // 1. Hook Character Select to inject the lobby configurator UI
+            // Hook Character Select to inject the lobby configurator UI
             On.RoR2.UI.CharacterSelectController.Awake += (orig, self) =>
             {
                 orig(self);
@@ -248,7 +248,7 @@ namespace RoR2BaseDefense
                 }
             };
 
-            // 2. Hook Stage Start to initialize Manager singleton
+            // Hook Stage Start to initialize Manager singleton
             On.RoR2.Stage.Start += (orig, self) =>
             {
                 // The original coroutine is returned unchanged; only the manager singleton is
@@ -265,7 +265,7 @@ namespace RoR2BaseDefense
                 return routine;
             };
 
-            // 3. Hook SceneDirector Start to neutralize vanilla boss spawn
+            // Hook SceneDirector Start to neutralize vanilla boss spawn
             On.RoR2.SceneDirector.Start += (orig, self) =>
             {
                 if (EnableMode.Value)
@@ -279,7 +279,7 @@ namespace RoR2BaseDefense
                 orig(self);
             };
 
-            // 4. Hook Combat Director enable to switch off vanilla monster spawning
+            // Hook Combat Director enable to switch off vanilla monster spawning
             On.RoR2.CombatDirector.OnEnable += (orig, self) =>
             {
                 // Directors are disabled after orig so their own OnEnable setup finishes first,
@@ -292,7 +292,7 @@ namespace RoR2BaseDefense
                 }
             };
 
-            // 5. Hook death behavior to cleanly eject networked drone entities without vanilla cash
+            // Hook death behavior to cleanly eject networked drone entities without vanilla cash
             On.RoR2.CharacterDeathBehavior.OnDeath += (orig, self) =>
             {
                 // Drone-station minions skip orig entirely, so no vanilla death logic or gold
@@ -323,7 +323,7 @@ namespace RoR2BaseDefense
                 orig(self);
             };
 
-            // 6. Hook PlayerCharacterMasterController awake to prevent game over and add the build controller
+            // Hook PlayerCharacterMasterController awake to prevent game over and add the build controller
             On.RoR2.PlayerCharacterMasterController.Awake += (orig, self) =>
             {
                 orig(self);
@@ -342,7 +342,7 @@ namespace RoR2BaseDefense
                 }
             };
 
-            // 7. Hook AllyCardManager enable to kill default HUD overlapping interactions
+            // Hook AllyCardManager enable to kill default HUD overlapping interactions
             On.RoR2.UI.AllyCardManager.OnEnable += (orig, self) =>
             {
                 orig(self);
@@ -361,7 +361,7 @@ namespace RoR2BaseDefense
                 }
             };
 
-            // 8. Hook BeginGameOver to prevent premature host-side end game when all players down
+            // Hook BeginGameOver to prevent premature host-side end game when all players down
             On.RoR2.Run.BeginGameOver += (orig, self, gameEndingDef) =>
             {
                 // While a manager exists and the match has not ended, every game-over request is
@@ -373,7 +373,7 @@ namespace RoR2BaseDefense
                 orig(self, gameEndingDef);
             };
 
-            // 9. Hook player inputs poll to block combat skills while building
+            // Hook player inputs poll to block combat skills while building
             On.RoR2.PlayerCharacterMasterController.PollButtonInput += (orig, self) =>
             {
                 // Skill states are overwritten after orig has polled real input, otherwise the
@@ -394,7 +394,7 @@ namespace RoR2BaseDefense
                 }
             };
 
-            // 10. Hook HealthComponent Heal and TakeDamage
+            // Hook HealthComponent Heal and TakeDamage
             On.RoR2.HealthComponent.Heal += CustomHealHook;
             On.RoR2.HealthComponent.TakeDamage += CustomDamageHook;
         }
@@ -429,9 +429,9 @@ namespace RoR2BaseDefense
                 CoreShieldController shield = self.GetComponent<CoreShieldController>();
                 bool isProtectedStruct = building != null || shield != null;
 
-                // Casting -1 gives a value that matches neither Player nor Monster, so damage with
-                // no attacker and no inflictor falls through every team check.
-                TeamIndex attackerTeam = unchecked((TeamIndex)(-1));
+                // TeamIndex.None matches neither Player nor Monster, so damage with no attacker and
+                // no inflictor falls through every team check.
+                TeamIndex attackerTeam = TeamIndex.None;
                 CharacterBody attackerBody = null;
                 CharacterMaster attackerMaster = null;
 

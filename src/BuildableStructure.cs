@@ -226,10 +226,10 @@ namespace RoR2BaseDefense
             if (IsEnergyCore)
             {
                 float maxHp = Mathf.CeilToInt(Body.maxHealth);
-                float nextHpBonus = BaseDefensePlugin.CoreHealthPerWave.Value;
+                float nextHpBonus = BaseDefensePlugin.CoreHealthPerUpgrade.Value;
                 float armor = Mathf.RoundToInt(Body.armor);
                 float maxShield = Mathf.CeilToInt(ClientHudState.CoreMaxShield);
-                float nextShieldBonus = BaseDefensePlugin.CoreShieldPerWave.Value;
+                float nextShieldBonus = BaseDefensePlugin.CoreShieldPerUpgrade.Value;
                 return $"Макс. HP: <color=#FFFFFF>{maxHp}</color> <color=#44FF66>+{nextHpBonus}</color>  |  " +
                        $"Щит: <color=#FFFFFF>{maxShield}</color> <color=#33DDFF>+{nextShieldBonus}</color>  |  " +
                        $"Броня: <color=#FFFFFF>{armor}</color> <color=#44FF66>+3</color>";

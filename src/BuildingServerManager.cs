@@ -285,7 +285,7 @@ namespace RoR2BaseDefense
 
             if (structure.IsEnergyCore)
             {
-                healBonusFill = BaseDefensePlugin.CoreHealthPerWave.Value;
+                healBonusFill = BaseDefensePlugin.CoreHealthPerUpgrade.Value;
                 body.baseMaxHealth += healBonusFill;
                 body.baseArmor += 3f;
                 body.levelMaxHealth = 0f;
@@ -293,7 +293,7 @@ namespace RoR2BaseDefense
 
                 if (BaseDefenseManager.Instance != null && BaseDefenseManager.Instance.CoreShield != null)
                 {
-                    BaseDefenseManager.Instance.CoreShield.AddBonusShieldFromUpgrade(BaseDefensePlugin.CoreShieldPerWave.Value);
+                    BaseDefenseManager.Instance.CoreShield.AddBonusShieldFromUpgrade(BaseDefensePlugin.CoreShieldPerUpgrade.Value);
                 }
             }
             else

@@ -189,9 +189,9 @@ namespace RoR2BaseDefense
             // Rows here and below only change the local config entries; clients see them only
             // after SyncIfHost runs.
             DrawFloatStepper(ref curY, scrollContentRect.width, "Базовое здоровье Энергетического Ядра:", BaseDefensePlugin.CoreBaseHealth, 500f, 50000f, 250f, 1000f, isHost, "HP");
-            DrawFloatStepper(ref curY, scrollContentRect.width, "Прирост здоровья Ядра за каждую прокачку:", BaseDefensePlugin.CoreHealthPerWave, 50f, 5000f, 50f, 250f, isHost, "HP");
+            DrawFloatStepper(ref curY, scrollContentRect.width, "Прирост здоровья Ядра за каждую прокачку:", BaseDefensePlugin.CoreHealthPerUpgrade, 50f, 5000f, 50f, 250f, isHost, "HP");
             DrawFloatStepper(ref curY, scrollContentRect.width, "Базовый дополнительный Щит Ядра:", BaseDefensePlugin.CoreBaseShield, 250f, 30000f, 150f, 500f, isHost, "Щит");
-            DrawFloatStepper(ref curY, scrollContentRect.width, "Прирост Щита Ядра за каждую прокачку:", BaseDefensePlugin.CoreShieldPerWave, 50f, 3000f, 50f, 150f, isHost, "Щит");
+            DrawFloatStepper(ref curY, scrollContentRect.width, "Прирост Щита Ядра за каждую прокачку:", BaseDefensePlugin.CoreShieldPerUpgrade, 50f, 3000f, 50f, 150f, isHost, "Щит");
             DrawFloatStepper(ref curY, scrollContentRect.width, "Время перезарядки пробитого Щита:", BaseDefensePlugin.CoreShieldRechargeDelay, 5f, 120f, 5f, 10f, isHost, "сек");
             curY += 10f;
 
@@ -388,9 +388,9 @@ namespace RoR2BaseDefense
             BaseDefensePlugin.PlayerRespawnDelay.Value = 10f;
 
             BaseDefensePlugin.CoreBaseHealth.Value = 3500f;
-            BaseDefensePlugin.CoreHealthPerWave.Value = 500f;
+            BaseDefensePlugin.CoreHealthPerUpgrade.Value = 500f;
             BaseDefensePlugin.CoreBaseShield.Value = 1500f;
-            BaseDefensePlugin.CoreShieldPerWave.Value = 250f;
+            BaseDefensePlugin.CoreShieldPerUpgrade.Value = 250f;
             BaseDefensePlugin.CoreShieldRechargeDelay.Value = 30f;
 
             BaseDefensePlugin.LimitHealStation.Value = 2;

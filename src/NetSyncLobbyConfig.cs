@@ -1,4 +1,3 @@
-using RoR2BaseDefense;
 using R2API.Networking.Interfaces;
 using UnityEngine.Networking;
 
@@ -12,9 +11,9 @@ namespace RoR2BaseDefense
         public int BaseWaveMoneyReward;
 
         public float CoreBaseHealth;
-        public float CoreHealthPerWave;
+        public float CoreHealthPerUpgrade;
         public float CoreBaseShield;
-        public float CoreShieldPerWave;
+        public float CoreShieldPerUpgrade;
         public float CoreShieldRechargeDelay;
 
         public float EnemyStructureDamagePerWave;
@@ -67,9 +66,9 @@ namespace RoR2BaseDefense
                 BaseWaveMoneyReward = BaseDefensePlugin.BaseWaveMoneyReward.Value,
 
                 CoreBaseHealth = BaseDefensePlugin.CoreBaseHealth.Value,
-                CoreHealthPerWave = BaseDefensePlugin.CoreHealthPerWave.Value,
+                CoreHealthPerUpgrade = BaseDefensePlugin.CoreHealthPerUpgrade.Value,
                 CoreBaseShield = BaseDefensePlugin.CoreBaseShield.Value,
-                CoreShieldPerWave = BaseDefensePlugin.CoreShieldPerWave.Value,
+                CoreShieldPerUpgrade = BaseDefensePlugin.CoreShieldPerUpgrade.Value,
                 CoreShieldRechargeDelay = BaseDefensePlugin.CoreShieldRechargeDelay.Value,
 
                 EnemyStructureDamagePerWave = BaseDefensePlugin.EnemyStructureDamagePerWave.Value,
@@ -122,9 +121,9 @@ namespace RoR2BaseDefense
             writer.Write(BaseWaveMoneyReward);
 
             writer.Write(CoreBaseHealth);
-            writer.Write(CoreHealthPerWave);
+            writer.Write(CoreHealthPerUpgrade);
             writer.Write(CoreBaseShield);
-            writer.Write(CoreShieldPerWave);
+            writer.Write(CoreShieldPerUpgrade);
             writer.Write(CoreShieldRechargeDelay);
 
             writer.Write(EnemyStructureDamagePerWave);
@@ -176,9 +175,9 @@ namespace RoR2BaseDefense
             BaseWaveMoneyReward = reader.ReadInt32();
 
             CoreBaseHealth = reader.ReadSingle();
-            CoreHealthPerWave = reader.ReadSingle();
+            CoreHealthPerUpgrade = reader.ReadSingle();
             CoreBaseShield = reader.ReadSingle();
-            CoreShieldPerWave = reader.ReadSingle();
+            CoreShieldPerUpgrade = reader.ReadSingle();
             CoreShieldRechargeDelay = reader.ReadSingle();
 
             EnemyStructureDamagePerWave = reader.ReadSingle();
@@ -232,9 +231,9 @@ namespace RoR2BaseDefense
             BaseDefensePlugin.BaseWaveMoneyReward.Value = BaseWaveMoneyReward;
 
             BaseDefensePlugin.CoreBaseHealth.Value = CoreBaseHealth;
-            BaseDefensePlugin.CoreHealthPerWave.Value = CoreHealthPerWave;
+            BaseDefensePlugin.CoreHealthPerUpgrade.Value = CoreHealthPerUpgrade;
             BaseDefensePlugin.CoreBaseShield.Value = CoreBaseShield;
-            BaseDefensePlugin.CoreShieldPerWave.Value = CoreShieldPerWave;
+            BaseDefensePlugin.CoreShieldPerUpgrade.Value = CoreShieldPerUpgrade;
             BaseDefensePlugin.CoreShieldRechargeDelay.Value = CoreShieldRechargeDelay;
 
             BaseDefensePlugin.EnemyStructureDamagePerWave.Value = EnemyStructureDamagePerWave;
