@@ -25,8 +25,8 @@ namespace RoR2BaseDefense
             ringMesh.transform.localScale = new Vector3(1f, 0.25f, 1f);
 
             // Incandescent cyan material
-            Material glassMat = VanillaVisualBuilder.CreateGlowingMaterial(new Color(0.15f, 0.9f, 1f, 0.65f), 3.5f);
-            ringMesh.GetComponent<Renderer>().sharedMaterial = glassMat;
+            Material glowMat = VanillaVisualBuilder.CreateGlowingMaterial(new Color(0.15f, 0.9f, 1f, 0.65f), 3.5f);
+            ringMesh.GetComponent<Renderer>().sharedMaterial = glowMat;
 
             // Radius and ring must be assigned straight after AddComponent; if ringTransform were
             // left null, Update would skip scaling and only destroy the object when the timer

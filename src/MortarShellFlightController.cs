@@ -31,11 +31,11 @@ namespace RoR2BaseDefense
             Material glowMat = VanillaVisualBuilder.CreateGlowingMaterial(new Color(1.0f, 0.48f, 0.10f), 2.8f);
             shellObj.GetComponent<Renderer>().sharedMaterial = glowMat;
 
-            Light spotlight = shellObj.AddComponent<Light>();
-            spotlight.type = LightType.Point;
-            spotlight.color = new Color(1.0f, 0.55f, 0.15f);
-            spotlight.range = 6f;
-            spotlight.intensity = 2.5f;
+            Light shellLight = shellObj.AddComponent<Light>();
+            shellLight.type = LightType.Point;
+            shellLight.color = new Color(1.0f, 0.55f, 0.15f);
+            shellLight.range = 6f;
+            shellLight.intensity = 2.5f;
 
             MortarShellFlightController controller = shellObj.AddComponent<MortarShellFlightController>();
             controller.startPos = start;

@@ -790,7 +790,7 @@ namespace RoR2BaseDefense
                 // HP values are rounded up so a structure with a fraction of health left never
                 // shows 0, and max HP is at least 1 so the fraction is defined.
                 float strucHp = Mathf.CeilToInt(struc.Body.healthComponent.health);
-                float strucMaxHp = Mathf.Max(1f, (float)Mathf.CeilToInt(struc.Body.healthComponent.fullHealth));
+                float strucMaxHp = Mathf.Max(1f, Mathf.CeilToInt(struc.Body.healthComponent.fullHealth));
                 float hpFrac = Mathf.Clamp01(strucHp / strucMaxHp);
 
                 string upgradeTag = $" [Ур. {struc.UpgradeLevel}]";

@@ -2,8 +2,7 @@
 namespace RoR2BaseDefense
 {
     /// <summary>
-    /// Per-player match totals. DeathsCount starts at zero explicitly; the other counters rely on
-    /// default zero values.
+    /// Per-player match totals.
     /// </summary>
     public class PlayerMatchStats
     {
@@ -12,6 +11,6 @@ namespace RoR2BaseDefense
         public int StructuresBuilt;
         public int StructuresDemolished;
         public int TotalMoneyEarned;
-        public int DeathsCount = 0;
+        public int DeathsCount;
     }
 }

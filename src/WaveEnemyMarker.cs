@@ -45,7 +45,7 @@ namespace RoR2BaseDefense
         /// Each coin flip is made once per enemy and then kept, so a Basic or Destroyer does not
         /// switch between the core and players at every retarget.
         /// </summary>
-        private bool basicTargetCoreAssigned;
+        private bool basicRoleAssigned;
         private bool basicTargetsCore;
 
         private bool destroyerRoleAssigned;
@@ -82,9 +82,9 @@ namespace RoR2BaseDefense
                     break;
 
                 case EnemyArchetype.Basic:
-                    if (!basicTargetCoreAssigned)
+                    if (!basicRoleAssigned)
                     {
-                        basicTargetCoreAssigned = true;
+                        basicRoleAssigned = true;
                         // There is roughly a 50% chance of locking onto the core; otherwise the
                         // enemy chases the nearest player and falls back to the core when there is
                         // none.
